@@ -143,11 +143,8 @@ namespace AutoRegistryUpdate
                 { 
                     nkey = Microsoft.Win32.RegistryKey.OpenBaseKey(
                         baseKey, RegistryView.Registry64).CreateSubKey(keyPath, true);
-                    // A newly created key gets the value text as given. The hex check below
-                    // applies only when the key already existed.
-                    nkey.SetValue(keyValueName, registryItem.Value, valueType);
                 }
-                else if (valueType == RegistryValueKind.DWord)
+                if (valueType == RegistryValueKind.DWord)
                 {
                     // Any "0x" or "0X" selects base 16, and Convert accepts the prefix. For
                     // example, "0x10" and "16" both store 16, and "0xFFFFFFFF" stores -1, which
@@ -164,6 +161,7 @@ namespace AutoRegistryUpdate
                 else {
                     nkey.SetValue(keyValueName, registryItem.Value, valueType);
                 }
+                nkey.Dispose();
             }
             simpleLog.WriteLine("Write registries done!");
             return true;
@@ -186,9 +184,8 @@ namespace AutoRegistryUpdate
             // "MatchingDeviceId" key/value set which is unique per audio device
             // under the GUID key thru Windows APO Registrar at HKLM.
             var clsidAPOPath = @"SYSTEM\CurrentControlSet\Control\Class\{5989fce8-9cd0-467d-8a6a-5419e31529d4}";
-            // Any exception in here is swallowed, including the null dereference from a missing
-            // key or value. Items gathered before the exception are still logged and returned, so
-            // the caller can receive a partial list. A missing class key yields an empty list.
+            // Any exception in here, including the null dereference from a missing key or value, is
+            // logged and thrown on to the caller, so no partial or empty list passes as complete.
             try
             {
                 var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
@@ -367,8 +364,10 @@ namespace AutoRegistryUpdate
                     finally { if (apo != null) apo.Dispose(); }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                simpleLog.WriteLine("Error: Unable to read the APO registrations - " + e.Message);
+                throw;
             }
 
             // Each item is logged as key,name,type,value, one line per item, followed by a blank

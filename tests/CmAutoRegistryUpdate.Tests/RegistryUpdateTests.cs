@@ -156,6 +156,22 @@ namespace CmAutoRegistryUpdate.Tests
         }
 
         [Fact]
+        public void AMatchingEntryThatLacksAValueStopsWithAnErrorAndWritesNothing()
+        {
+            var apo = Path.Combine(Registry, ClassKey, "0001", "audioengine", "audioprocessingobjects",
+                "{3d8f1a52-7c4e-4b9a-8e26-5a1c0f7d9b42}", "values.xml");
+            var document = XDocument.Load(apo);
+            document.Root.Elements("value").Single(value => value.Attribute("name").Value == "Copyright").Remove();
+            document.Save(apo);
+
+            var output = Run();
+
+            Assert.DoesNotContain("Write registries done!", output);
+            Assert.Empty(Dump(ClassesRoot));
+            Assert.Equal(1, LogLines("Error: "));
+        }
+
+        [Fact]
         public void AnIdThatNoEntryMatchesWritesNothing()
         {
             File.WriteAllText(IniPath, "[Settings]\nTargetDeviceID=hdaudio\\func_01&ven_9999\n");
