@@ -266,20 +266,20 @@ namespace AutoRegistryUpdate
                             foreach (string apoName in apo.OpenSubKey(
                                 @"AudioEngine\AudioProcessingObjects").GetSubKeyNames())
                             {
-                                using (var regCLSID = apo.OpenSubKey(
+                                using (var regAPO = apo.OpenSubKey(
                                     @"AudioEngine\AudioProcessingObjects\" + apoName))
                                 {
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "FriendlyName";
                                     keyType = "REG_SZ";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "Copyright";
                                     keyType = "REG_SZ";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
@@ -289,70 +289,70 @@ namespace AutoRegistryUpdate
                                     // A REG_DWORD reads back as a boxed int, so ToString yields
                                     // signed decimal text such as "-1". WriteRegistry parses that
                                     // with its decimal branch.
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "MinorVersion";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "Flags";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "MinInputConnections";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "MaxInputConnections";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "MinOutputConnections";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "MaxOutputConnections";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "MaxInstances";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "NumAPOInterfaces";
                                     keyType = "REG_DWORD";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
 
                                     keyPath = @"AudioEngine\AudioProcessingObjects\" + apoName;
                                     keyName = "APOInterface0";
                                     keyType = "REG_SZ";
-                                    keyValue = regCLSID.GetValue(keyName).ToString();
+                                    keyValue = regAPO.GetValue(keyName).ToString();
                                     registryItems.Add(new RegistryItem(
                                         keyPath, keyName, keyType, keyValue, ""));
                                 }
