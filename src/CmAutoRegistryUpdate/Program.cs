@@ -16,8 +16,7 @@ namespace CmAutoRegistryUpdate
                 Console.WriteLine("Auto Registry Update (HKCR APO Registration) is only required for Win10.");
                 Console.WriteLine("Current Windows version is W11. Don't need to run Auto Registry Update!");
                 Console.WriteLine("Click 'Y' to continue Registry Update (HKCR APO Registration). Other keys to exit program.");
-                // The body returns, so the loop runs at most once and acts as an if.
-                while (Console.ReadKey().Key != ConsoleKey.Y)
+                if (Console.ReadKey().Key != ConsoleKey.Y)
                 {
                     return;
                 }
